@@ -423,6 +423,7 @@ public class MapImageLoader : MonoBehaviour
     private void ResetMapBgImage()
     {
         m_mapBgImage.UnActive();
+        m_mapBgId = 0;
         if (m_mapBgLoader != null)
         {
             ResourceManager.GetInstance().DestroyBundleLoader(m_mapBgLoader);
