@@ -6,31 +6,27 @@ using UnityEngine;
 /// </summary>
 public class MapBgImage : MonoBehaviour
 {
-    private Renderer m_renderer;
     private int m_speed = 0;
 
-    void Awake()
-    {
-        m_renderer = GetComponent<Renderer>();
-    }
-
+    // The renderer is looked up on use, as in MapImage: the object may not have woken yet.
     void Update()
     {
-        Texture texture = m_renderer.material.mainTexture;
-        if (m_speed == 0 || texture == null)
+        Material material = GetComponent<Renderer>().material;
+        if (m_speed == 0 || material.mainTexture == null)
             return;
 
-        Vector2 offset = m_renderer.material.mainTextureOffset;
-        offset.x = (offset.x + m_speed * Time.deltaTime / texture.width) % 1f;
-        m_renderer.material.mainTextureOffset = offset;
+        Vector2 offset = material.mainTextureOffset;
+        offset.x = (offset.x + m_speed * Time.deltaTime / material.mainTexture.width) % 1f;
+        material.mainTextureOffset = offset;
     }
 
     public void SetImage(Texture2D texture, Vector2 offset, int speed, int rot)
     {
         transform.localPosition = new Vector3(offset.x, offset.y, transform.localPosition.z);
         transform.localEulerAngles = new Vector3(0, 0, rot);
-        m_renderer.material.mainTexture = texture;
-        m_renderer.material.mainTextureOffset = Vector2.zero;
+        Material material = GetComponent<Renderer>().material;
+        material.mainTexture = texture;
+        material.mainTextureOffset = Vector2.zero;
         m_speed = speed;
         gameObject.SetActive(true);
     }
@@ -42,6 +38,6 @@ public class MapBgImage : MonoBehaviour
 
     public void SetColor(Color color)
     {
-        m_renderer.material.color = color;
+        GetComponent<Renderer>().material.color = color;
     }
 }

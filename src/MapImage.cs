@@ -8,20 +8,12 @@ public class MapImage : MonoBehaviour
     // Corners in the order MapImageLoader builds them: top left, top right, bottom left, bottom right.
     private static readonly Vector2[] s_wholeTexture = { new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 0), new Vector2(1, 0) };
 
-    private Renderer m_renderer;
-    private MeshFilter m_meshFilter;
-
-    void Awake()
-    {
-        m_renderer = GetComponent<Renderer>();
-        m_meshFilter = GetComponent<MeshFilter>();
-    }
-
+    // Components are looked up on use: a clone of the hidden template is not awake until shown.
     public void SetImage(Vector3 position, Texture2D texture, Vector2[] uvs)
     {
         transform.position = position;
-        m_renderer.material.mainTexture = texture;
-        m_meshFilter.mesh.uv = uvs != null ? uvs : s_wholeTexture;
+        GetComponent<Renderer>().material.mainTexture = texture;
+        GetComponent<MeshFilter>().mesh.uv = uvs != null ? uvs : s_wholeTexture;
         gameObject.SetActive(true);
     }
 
@@ -32,6 +24,6 @@ public class MapImage : MonoBehaviour
 
     public void SetColor(Color color)
     {
-        m_renderer.material.color = color;
+        GetComponent<Renderer>().material.color = color;
     }
 }

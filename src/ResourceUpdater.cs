@@ -78,7 +78,7 @@ public class ResourceUpdater : MonoBehaviour
     /// </summary>
     private byte[] Download(string path, int retryTimes, string md5, bool isZip = false)
     {
-        for (int i = 0; i < retryTimes && !m_stop && m_urls.Length > 0; i++)
+        for (int i = 0; i < retryTimes && m_urls.Length > 0; i++)
         {
             int index = Interlocked.Increment(ref m_urlIndex) % m_urls.Length;
             try

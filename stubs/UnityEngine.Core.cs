@@ -125,10 +125,7 @@ namespace UnityEngine
             component.gameObject = this;
             m_components.Add(component);
             if (activeInHierarchy)
-            {
-                component.SendMessage("Awake");
-                component.SendMessage("OnEnable");
-            }
+                component.Enable();
         }
 
         public T GetComponent<T>()
@@ -170,7 +167,12 @@ namespace UnityEngine
         void SendActivation(bool active)
         {
             foreach (Component component in m_components.ToArray())
-                component.SendMessage(active ? "OnEnable" : "OnDisable");
+            {
+                if (active)
+                    component.Enable();
+                else
+                    component.SendMessage("OnDisable");
+            }
             foreach (Transform child in transform.m_children.ToArray())
                 if (child.gameObject.m_activeSelf)
                     child.gameObject.SendActivation(active);
@@ -222,6 +224,8 @@ namespace UnityEngine
 
     public class Component : Object
     {
+        bool m_awake;
+
         public GameObject gameObject { get; internal set; }
 
         public Transform transform
@@ -250,6 +254,17 @@ namespace UnityEngine
             MethodInfo info = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             if (info != null)
                 info.Invoke(this, null);
+        }
+
+        /// <summary>Awake the first time the component's object is active, then OnEnable.</summary>
+        internal void Enable()
+        {
+            if (!m_awake)
+            {
+                m_awake = true;
+                SendMessage("Awake");
+            }
+            SendMessage("OnEnable");
         }
 
         internal override void OnDestroyed()
