@@ -359,11 +359,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            Console.WriteLine(message);
-        }
-
         public static void LogFormat(string format, params object[] args)
         {
             Console.WriteLine(format, args);
@@ -435,7 +430,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the clock, for a fresh scene.</summary>
+        /// <summary>Destroys every object and clears the clock, input and user layers, for a fresh scene.</summary>
         public static void Reset()
         {
             foreach (GameObject go in GameObject.s_all.ToArray())
@@ -448,6 +443,7 @@ namespace UnityEngine
             Input.touches.Clear();
             Input.anyKeyDown = false;
             EventSystems.EventSystem.uiAreas.Clear();
+            Array.Clear(LayerMask.layerNames, 8, 24);
         }
     }
 }

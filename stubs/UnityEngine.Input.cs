@@ -91,7 +91,6 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = new Vector3(1, 1, 1);
     }
 
@@ -124,7 +123,7 @@ namespace UnityEngine
             {
                 foreach (BoxCollider box in go.m_components.OfType<BoxCollider>())
                 {
-                    Vector3 min = box.transform.position + box.center - box.size * 0.5f;
+                    Vector3 min = box.transform.position - box.size * 0.5f;
                     Vector3 max = min + box.size;
                     float near = 0, far = maxDistance;
                     if (Slab(ray.origin.x, ray.direction.x, min.x, max.x, ref near, ref far)

@@ -19,11 +19,6 @@ namespace UnityEngine
             get { return new Vector2(0, 0); }
         }
 
-        public static Vector2 operator +(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x + b.x, a.y + b.y);
-        }
-
         public static Vector2 operator -(Vector2 a, Vector2 b)
         {
             return new Vector2(a.x - b.x, a.y - b.y);
@@ -93,11 +88,6 @@ namespace UnityEngine
         public static Color black
         {
             get { return new Color(0, 0, 0, 1); }
-        }
-
-        public static Color white
-        {
-            get { return new Color(1, 1, 1, 1); }
         }
 
         public static Color operator +(Color a, Color b)
