@@ -100,7 +100,7 @@ public class MapTests : TestScene
         Assert.Equal("1_7_2", Mat(Tile(7, 2)).mainTexture.name);
     }
 
-    // The background shows at its offset on each map, even with an unchanged id; color and destroy.
+    // The background shows at its offset on each map, even with an unchanged id, and scrolls; color and destroy.
     [Fact]
     public void BackgroundColorAndDestroy()
     {
@@ -111,7 +111,7 @@ public class MapTests : TestScene
         Downloaded("assets/map/background/textures/7.unity3d", Bundle(("7.png", Png(256, 256))));
         for (int id = 1; id <= 2; id++)
         {
-            loader.SetMapImage(id, 512, 512, 7, 0, 30, p => { });
+            loader.SetMapImage(id, 512, 512, 7, 64, 30, p => { });
             loader.UpdateShowPosition(Vector3.zero);
             Frames(1);
             Assert.True(bg.gameObject.activeSelf);
@@ -119,6 +119,8 @@ public class MapTests : TestScene
             Assert.Equal(30, bg.transform.localEulerAngles.z);
             Assert.True(Mat(bg).mainTexture && Mat(bg).mainTexture.name == "7");
         }
+        Frames(1);
+        Assert.Equal(64 * 0.1f / 256, Mat(bg).mainTextureOffset.x, 4);
 
         Color color = new Color(1, 0, 0, 1);
         loader.SetMapColor(color);

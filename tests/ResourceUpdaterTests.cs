@@ -12,15 +12,17 @@ public class ResourceUpdaterTests : TestScene
 {
     static ResourceManager Rm => ResourceManager.GetInstance();
 
+    string host;
+
     // Serves root/www; the second base URL refuses, so each first try fails over to the next.
-    HttpListener Serve()
+    HttpListener Serve(string domain = "")
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        string port = ((IPEndPoint)probe.LocalEndpoint).Port + "/";
         probe.Stop();
         HttpListener server = new HttpListener();
-        server.Prefixes.Add(url);
+        server.Prefixes.Add("http://*:" + port);
         server.Start();
         new Thread(() =>
         {
@@ -29,6 +31,7 @@ public class ResourceUpdaterTests : TestScene
                 while (true)
                 {
                     HttpListenerContext context = server.GetContext();
+                    host = context.Request.Headers["Host"];
                     string file = Path.Combine(root, "www", context.Request.Url.AbsolutePath.Substring(1));
                     if (File.Exists(file))
                         context.Response.OutputStream.Write(File.ReadAllBytes(file));
@@ -41,7 +44,7 @@ public class ResourceUpdaterTests : TestScene
             {
             }
         }) { IsBackground = true }.Start();
-        Rm.SetDownloadUrlList(new[] { url, "http://127.0.0.1:1" }, new[] { "", "" });
+        Rm.SetDownloadUrlList(new[] { "http://127.0.0.1:" + port, "http://127.0.0.1:1" }, new[] { domain, "" });
         return server;
     }
 
@@ -89,9 +92,10 @@ public class ResourceUpdaterTests : TestScene
         Put("b.txt", b);
         Put("d.txt", d);
         Put("e.txt", e);
-        using HttpListener server = Serve();
+        using HttpListener server = Serve("res.test");
 
         Wait(done => Rm.StartDownloadResList("list.txt", md5, "list.zip", 2, done, null));
+        Assert.Equal("res.test", host);
         int compared = 0;
         Assert.Equal(new ulong[] { 3, 14 }, Wait(done => Rm.StartCheckResources("list.txt", 2, done, (x, y) => compared++, md5)));
         Assert.Equal(5, compared);
