@@ -6,9 +6,9 @@ using UnityEngine;
 /// </summary>
 public class MapBgImage : MonoBehaviour
 {
+    // The renderer is looked up on use, as in MapImage: the object may not have woken yet.
     private int m_speed = 0;
 
-    // The renderer is looked up on use, as in MapImage: the object may not have woken yet.
     void Update()
     {
         Material material = GetComponent<Renderer>().material;
