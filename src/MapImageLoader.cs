@@ -384,7 +384,7 @@ public class MapImageLoader : MonoBehaviour
 
     /// <summary>
     /// The pool is last-in, first-out. When it is empty, the template is cloned under its own
-    /// parent.
+    /// parent and starts hidden, like a pooled entry.
     /// </summary>
     private MapImageInfo PopMapImage()
     {
@@ -398,6 +398,7 @@ public class MapImageLoader : MonoBehaviour
 
         MapImageInfo newinfo = new MapImageInfo();
         newinfo.image = Object.Instantiate(m_imageTemplate, m_imageTemplate.transform.parent).GetComponent<MapImage>();
+        newinfo.image.UnActive();
         return newinfo;
     }
 

@@ -98,6 +98,12 @@ public class MapTests : TestScene
         Uvs(Tile(7, 2), 1024 / 1300f, 1, 1, 0.896f);
         Frames(1);
         Assert.Equal("1_7_2", Mat(Tile(7, 2)).mainTexture.name);
+
+        // Rows 4 and 5 need three clones of the template, which shows row 4's overview by then;
+        // the clone for the cell with no bundle stays hidden.
+        System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "assets/map/1/textures/1_5_1.unity3d"));
+        loader.UpdateShowPosition(new Vector3(1100, 0, 5.5f * height));
+        Assert.Equal(11, Shown().Length);
     }
 
     // The background shows at its offset on each map, even with an unchanged id, and scrolls; color and destroy.
