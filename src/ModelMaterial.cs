@@ -41,6 +41,17 @@ public class ModelMaterial : MaterialBase
         }
     }
 
+    /// <summary>
+    /// Unschedules the running colour timer, so none runs against this destroyed component.
+    /// </summary>
+    private void OnDestroy()
+    {
+        if (m_timerKey != 0)
+        {
+            LuaLooper.GetInstance().UnSchedule(m_timerKey);
+        }
+    }
+
     public override void DoAlpha(float alpha, float time)
     {
         if (m_renderer == null)

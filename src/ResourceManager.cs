@@ -77,6 +77,9 @@ public class ResourceManager
         m_dllPath = "/data/data/" + SDK.GetPackageName() + "/files/";
 #endif
         string allRes = Resources.Load<TextAsset>("pack1_res_list").text;
+        // A last line without a newline is read too.
+        if (allRes.Length > 0 && !allRes.EndsWith("\n"))
+            allRes += "\n";
         string eachResLine = string.Empty;
         int lastIndex = 0, index = 0;
         index = allRes.IndexOf('\n', lastIndex);

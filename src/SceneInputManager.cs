@@ -248,12 +248,12 @@ public class SceneInputManager : MonoBehaviour
                 _currentTime = 0.0f;
             }
             Vector3 heroPosition = _heroTransform.position;
-            // A hero move of more than 5 units since the last frame counts as input.
+            // A hero move of more than 5 units from where it last counted as input counts as input.
             if (Vector3.Distance(_lastHeroPosition, heroPosition) > 5f)
             {
                 _currentTime = 0.0f;
+                _lastHeroPosition = heroPosition;
             }
-            _lastHeroPosition = heroPosition;
             if (_currentTime >= _noInputDuration)
             {
                 if (_noInputCallBack != null)

@@ -43,8 +43,9 @@ public class LuaLooperTests : TestScene
         int always = looper.FrameScheduleAlways(f => log.Add("a" + Time.frameCount), 1, 0, false);
         Frames(3);
         looper.UnFrameSchedule(always);
+        looper.FrameScheduleOnce(f => log.Add("d" + Time.frameCount), 2, false);
         Frames(5);
-        Assert.Equal("a1 s2 a2 a3 s4 o6", string.Join(" ", log));
+        Assert.Equal("a1 s2 a2 a3 s4 o6 d7", string.Join(" ", log));
     }
 
     [Fact]
@@ -53,7 +54,7 @@ public class LuaLooperTests : TestScene
         looper.TickUpdate = () => log.Add("t");
         looper.FpsUpdateFunction = fps => log.Add("f" + fps);
         LuaStack.state = LuaDLL.luaL_newstate();
-        looper.WaitForEndOfFrame(() => log.Add("e1"));
+        looper.WaitForEndOfFrame(() => { log.Add("e1"); looper.WaitForEndOfFrame(() => log.Add("e3")); });
         looper.WaitForEndOfFrame(() => log.Add("e2"));
         Frames(1, 0.25f);
         LuaDLL.lua_close(LuaStack.state);
@@ -61,7 +62,7 @@ public class LuaLooperTests : TestScene
         Frames(7, 0.25f);
         log.Add("|");
         Frames(1, 0.25f);
-        Assert.Equal("t e1 e2 | f4", string.Join(" ", log));
+        Assert.Equal("t e1 e2 e3 | f4", string.Join(" ", log));
     }
 }
 

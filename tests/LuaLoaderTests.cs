@@ -80,6 +80,16 @@ public class LuaLoaderTests : TestScene
     }
 
     [Fact]
+    public void RequireAfterUnloadGivesAnError()
+    {
+        Package("luatotal.unity3d", Bundle(("main", Text("function Tick() late = select(2, pcall(require, 'e')) end"))));
+        Start();
+        LuaLoader.unloadAssetBundle();
+        Frames(1);
+        Assert.Contains("'e'", Global("late"));
+    }
+
+    [Fact]
     public void BelowVersion8PacksAreUnpackedByLowercaseName()
     {
         SDK.AppVersion = 7;

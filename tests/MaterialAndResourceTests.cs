@@ -48,6 +48,13 @@ public class MaterialAndResourceTests : TestScene
         material.SetAlpha(0.3f);
         Frames(3);
         Assert.Equal(new Color(0, 0, 0, 0.3f), Tint());
+
+        // Destroyed mid-fade, the model's timer stops with it.
+        material.DoAlpha(0, 0.5f);
+        Frames(1);
+        UnityEngine.Object.Destroy(model);
+        Frames(3, 0.25f);
+        Assert.Equal(1, Tint().a);
     }
 
     [Fact]

@@ -258,7 +258,7 @@ public class LuaLoader
         {
             luaCode = s_update1.LoadAsset<TextAsset>(fileName);
         }
-        else
+        else if (s_total)
         {
             luaCode = s_total.LoadAsset<TextAsset>(fileName);
         }

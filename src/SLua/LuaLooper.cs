@@ -299,7 +299,7 @@ namespace SLua
 
         /// <summary>
         /// For frame timers, elapsed is the absolute frame number of the next fire, not a count.
-        /// delay is also compared with Time.frameCount itself.
+        /// delay is likewise the absolute frame at which the delay ends.
         /// </summary>
         private void UpdateFrameSchedule(int frame)
         {
@@ -427,7 +427,7 @@ namespace SLua
             timer.func = func;
             timer.interval = interval;
             timer.repeat = repeat;
-            timer.delay = delay;
+            timer.delay = Time.frameCount + delay;
             timer.paused = paused;
             // With frameCount 100 and interval 5, the first fire is due at frame 105 unless a
             // delay is set.
@@ -591,12 +591,13 @@ namespace SLua
         System.Collections.IEnumerator EndOfFrameCoroutine()
         {
             yield return new WaitForEndOfFrame();
-            foreach (System.Action call in m_callBacks)
+            List<System.Action> calls = new List<System.Action>(m_callBacks);
+            // Clearing before the calls lets a callback that waits again start the next batch.
+            m_callBacks.Clear();
+            foreach (System.Action call in calls)
             {
                 call();
             }
-            // Clearing after the loop lets the next call start a fresh coroutine.
-            m_callBacks.Clear();
         }
 	}
 }
