@@ -44,17 +44,17 @@ public class LuaLoader
                 s_luaCache = new Dictionary<string, byte[]>();
             }
 
-            ___LoadLuaFiles(luaTotalPath, false);
+            LoadLuaFiles(luaTotalPath, false);
             if (luaUpdatePath1 != string.Empty)
             {
-                ___LoadLuaFiles(luaUpdatePath1, true);
+                LoadLuaFiles(luaUpdatePath1, true);
             }
 
             // The key is lowercase because Lua_loader lowercases every requested name.
             s_luaCache["agent"] = Resources.Load<TextAsset>("Agent").bytes;
             if (luaUpdateExPath != string.Empty)
             {
-                ___LoadLuaFiles(luaUpdateExPath, true);
+                LoadLuaFiles(luaUpdateExPath, true);
             }
 
             LuaDLL.lua_pushcfunction(state, Lua_loader);
@@ -132,10 +132,10 @@ public class LuaLoader
     /// be unique, because Dictionary.Add throws on a duplicate. Update packs replace existing
     /// entries instead.
     /// </summary>
-    static void ___LoadLuaFiles(string luaPackPath, bool isUpdate)
+    static void LoadLuaFiles(string luaPackPath, bool isUpdate)
     {
-        AssetBundle x = AssetBundle.LoadFromFile(luaPackPath);
-        byte[] buffer = x.LoadAsset<TextAsset>("luaPack.bytes").bytes;
+        AssetBundle pack = AssetBundle.LoadFromFile(luaPackPath);
+        byte[] buffer = pack.LoadAsset<TextAsset>("luaPack.bytes").bytes;
         int needlen = 0;
         // The first call has no output buffer and only learns the decrypted size. A size of 0
         // means the bytes are used unchanged.
@@ -149,7 +149,7 @@ public class LuaLoader
             LuaDLL.lua_decrypt(buffer, buffer.Length, newbuffer, ref needlen);
         }
         buffer = null;
-        x.Unload(true);
+        pack.Unload(true);
 
         SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
         MemoryStream inputStream = new MemoryStream(newbuffer, 0, newbuffer.Length);
