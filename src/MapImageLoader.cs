@@ -277,8 +277,8 @@ public class MapImageLoader : MonoBehaviour
         this.m_mapId = mapId;
         m_mapHeight = mheight;
         m_mapWidth = mwidth;
-        m_mapRow = Mathf.CeilToInt(m_mapHeight / 512f);
-        m_mapCol = Mathf.CeilToInt(m_mapWidth / 512f);
+        m_mapRow = Mathf.CeilToInt(m_mapHeight / width);
+        m_mapCol = Mathf.CeilToInt(m_mapWidth / width);
 
         // Clears the previous map's overview so it is never used as a fallback for this map's
         // tiles.
@@ -294,10 +294,10 @@ public class MapImageLoader : MonoBehaviour
         string bundleName = string.Format("assets/map/{0}/{1}.unity3d", mapId, resName);
         m_mapSmallLoader = ResourceManager.GetInstance().LoadAsset(bundleName, resName, typeof(Texture2D), 
             delegate (UnityEngine.Object loadObject) {
-                Texture2D texure = loadObject as Texture2D;
-                if (texure != null)
+                Texture2D texture = loadObject as Texture2D;
+                if (texture != null)
                 {
-                    m_mapSmallTexture = texure;
+                    m_mapSmallTexture = texture;
                     if(m_updateWhenSmallMapLoad)
                     {
                         GlobalObject.Instance.CameraCtrl.UpdateMapShowPosition();
