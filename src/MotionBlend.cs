@@ -141,8 +141,7 @@ public class MotionBlend : MonoBehaviour
             AnimationState animState = m_animation[info.action];
             animState.normalizedTime = normalizedTime;
             animState.speed = speed;
-            float blendValue = info.value;
-            m_animation.CrossFade(info.action, blendValue);
+            m_animation.CrossFade(info.action, info.value);
 
             return true;
         }

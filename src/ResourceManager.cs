@@ -290,10 +290,9 @@ public class ResourceManager
             return extendedPath;
         }
 
-        string localPath = m_localPath + path;
         if (m_localResMap.ContainsKey(path))
         {
-            return localPath;
+            return m_localPath + path;
         }
 
         return string.Empty;
