@@ -546,7 +546,7 @@ namespace SLua
         public void ClearInvalidTimers()
         {
             // Builds new lists that hold only live timers. Their keys and order are unchanged.
-            List<Timer> TimerList = new List<Timer>();
+            List<Timer> timerList = new List<Timer>();
             int count = m_timers.Count;
             Timer timer = null;
             for (int i = 0; i < count; i++)
@@ -554,12 +554,12 @@ namespace SLua
                 timer = m_timers[i];
                 if (!timer.isExpire)
                 {
-                    TimerList.Add(timer);
+                    timerList.Add(timer);
                 }
             }
-            m_timers = TimerList;
+            m_timers = timerList;
 
-            List<FrameTimer> tList = new List<FrameTimer>();
+            List<FrameTimer> frameTimerList = new List<FrameTimer>();
             count = m_frameTimers.Count;
             FrameTimer frameTimer = null;
             for (int i = 0; i < count; i++)
@@ -567,10 +567,10 @@ namespace SLua
                 frameTimer = m_frameTimers[i];
                 if (!frameTimer.isExpire)
                 {
-                    tList.Add(frameTimer);
+                    frameTimerList.Add(frameTimer);
                 }
             }
-            m_frameTimers = tList;
+            m_frameTimers = frameTimerList;
         }
 
         //等待本帧结束后执行回调函数
